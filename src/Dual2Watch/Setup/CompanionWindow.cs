@@ -50,7 +50,7 @@ internal sealed class CompanionWindow : Form
             var baseDir = Path.Combine(Path.GetTempPath(), "Dual2WatchSetup");
             // Unique per process: a previous process's WebView2 child (msedgewebview2) may still hold
             // these folders open for one window, which otherwise fails the next run's CreateAsync.
-            var tag = "app" + Environment.ProcessId;
+            var tag = "app" + System.Diagnostics.Process.GetCurrentProcess().Id;
 
             WizardLog.Write("companion: starting");
             // The files are extracted before the browser starts, so the host mapping below points
@@ -135,7 +135,7 @@ internal sealed class CompanionWindow : Form
         {
             // Directory entries carry no data. Their folders are created from the file paths
             // instead.
-            if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\')) continue;
+            if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) continue;
             var outPath = Path.Combine(dir, entry.FullName);
             // Creates any nested folders the entry's path needs before writing the file.
             Directory.CreateDirectory(Path.GetDirectoryName(outPath)!);

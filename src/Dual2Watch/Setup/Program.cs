@@ -45,8 +45,11 @@ internal static class Program
             if (uninstall)
                 new InstallService().UninstallAsync(keepData, progress, System.Threading.CancellationToken.None).GetAwaiter().GetResult();
             else
-                new InstallService().InstallAsync(dir ?? InstallService.DefaultDir, desktop, progress, System.Threading.CancellationToken.None)
+            {
+                string installed = new InstallService().InstallAsync(dir ?? InstallService.DefaultDir, desktop, progress, System.Threading.CancellationToken.None)
                     .GetAwaiter().GetResult();
+                if (launch) System.Diagnostics.Process.Start(System.IO.Path.Combine(installed, "Dual2Watch.exe"));
+            }
             log.WriteLine("OK");
             return 0;
         }

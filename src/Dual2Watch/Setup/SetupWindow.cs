@@ -92,7 +92,7 @@ internal sealed class SetupWindow : Form
             string setupRoot = Path.Combine(Path.GetTempPath(), "Dual2WatchSetup");
             // The process id keys this run's temp folders, so concurrent setups keep separate UI
             // and data folders.
-            var runId = Environment.ProcessId.ToString();
+            var runId = Process.GetCurrentProcess().Id.ToString();
 
             // Temp housekeeping: remove UI and user-data folders left by other runs,
             // keeping only those of the current run.
@@ -168,7 +168,7 @@ internal sealed class SetupWindow : Form
         foreach (ZipArchiveEntry entry in archive.Entries)
         {
             // Folder entries are skipped; folders are created from each file's own path instead.
-            if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith('\\')) continue;
+            if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\")) continue;
             string target = Path.Combine(dir, entry.FullName);
             // Entries may sit in subfolders that do not exist yet.
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -260,7 +260,7 @@ internal sealed class SetupWindow : Form
             case "launch-demo":
                 try
                 {
-                    string? self = Environment.ProcessPath; // full path: works from temp before install
+                    string? self = Application.ExecutablePath; // full path: works from temp before install
                     if (self != null) Process.Start(new ProcessStartInfo(self, "/app") { UseShellExecute = true });
                 }
                 catch (Exception ex) { WizardLog.Write("wizard: launch-demo failed: " + ex.Message); }
@@ -321,7 +321,6 @@ internal sealed class SetupWindow : Form
     private void Browse(string? current)
     {
         using var dlg = new FolderBrowserDialog();
-        dlg.UseDescriptionForTitle = true;
         dlg.Description = "Choose where to install Dual2Watch";
         try
         {

@@ -1,0 +1,37 @@
+using System.Diagnostics;
+
+namespace Dual2Watch.Setup.Tests;
+
+/// <summary>The built Dual2Watch.Setup.exe, run under mono with HOME in a fresh temp folder.</summary>
+internal sealed class Setup
+{
+    private static readonly string Exe = Path.GetFullPath(Path.Combine(
+        AppContext.BaseDirectory, "../../../../../src/bin/Debug/net48/Dual2Watch.Setup.exe"));
+
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "d2w-test-" + Guid.NewGuid().ToString("N"));
+    public string Home => Path.Combine(Root, "home");
+    public string DataDir => Path.Combine(Home, ".local/share/Dual2Watch");
+    public string Shortcut => Path.Combine(Home, "Desktop/Dual2Watch.url");
+
+    public Process Start(params string[] args)
+    {
+        var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        psi.EnvironmentVariables["HOME"] = Home;
+        foreach (string v in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_DESKTOP_DIR" }) psi.EnvironmentVariables.Remove(v);
+        return Process.Start(psi)!;
+    }
+
+    /// <summary>Runs to the end and gives the exit code.</summary>
+    public int Run(params string[] args)
+    {
+        using Process p = Start(args);
+        p.StandardInput.Close();
+        Assert.True(p.WaitForExit(60000), "setup did not exit");
+        return p.ExitCode;
+    }
+}
