@@ -26,6 +26,32 @@ internal sealed class Setup
         return Process.Start(psi)!;
     }
 
+    /// <summary>Sends one message from the page to the window.</summary>
+    public static void Send(Process p, string json)
+    {
+        p.StandardInput.WriteLine(json);
+        p.StandardInput.Flush();
+    }
+
+    /// <summary>Messages posted to the page, up to the first line holding <paramref name="until"/>, or up to the exit.</summary>
+    public static string Read(Process p, string? until = null)
+    {
+        var read = Task.Run(() =>
+        {
+            var lines = new System.Text.StringBuilder();
+            string? line;
+            while ((line = p.StandardOutput.ReadLine()) != null)
+            {
+                lines.AppendLine(line);
+                if (until != null && line.Contains(until)) break;
+            }
+            return lines.ToString();
+        });
+        Assert.True(read.Wait(60000), "no " + (until ?? "exit") + " from the window");
+        if (until != null) Assert.Contains(until, read.Result);
+        return read.Result;
+    }
+
     /// <summary>Runs to the end and gives the exit code.</summary>
     public int Run(params string[] args)
     {

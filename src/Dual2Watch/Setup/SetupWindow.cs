@@ -199,6 +199,7 @@ internal sealed class SetupWindow : Form
                     version = "2.4.0",
                     freeSpace = InstallService.FreeSpace(_dir),
                     requiredSpace = 62914560L,
+                    launch = _launchAfter,
                 });
                 break;
 
@@ -232,13 +233,14 @@ internal sealed class SetupWindow : Form
                 bool launch = msg.TryGetProperty("launch", out JsonElement la) && la.GetBoolean();
                 Run(
                     (progress, ct) => new InstallService().InstallAsync(_dir, desktop, progress, ct)
-                        .ContinueWith<object?>(x => x.Result, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default),
+                        .ContinueWith<object?>(x => x.GetAwaiter().GetResult(), CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default),
                     result =>
                     {
                         // The folder InstallAsync reports is kept, so LaunchApp uses it rather
                         // than the selection.
                         _installedDir = (string)result!;
                         Post(new { t = "install-done", dir = result });
+                        if (launch) LaunchApp();
                     });
                 break;
 
