@@ -12,7 +12,7 @@ public class WizardTests
 
         using (var p = s.Start("/dir:" + dir, "/launch"))
         {
-            Assert.Contains("navigate https://setup.dual2watch.local/index.html\n", Read(p, "navigate").Replace("\r", ""));
+            Assert.Equal("navigate https://setup.dual2watch.local/index.html", Read(p, "navigate").Trim());
             Send(p, "{\"t\":\"ready\"}");
             string init = Read(p, "\"t\":\"init\"");
             Assert.Contains("\"mode\":\"install\",\"dir\":\"" + dir + "\",\"installed\":false", init);
