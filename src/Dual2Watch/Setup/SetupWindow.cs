@@ -262,8 +262,8 @@ internal sealed class SetupWindow : Form
             case "launch-demo":
                 try
                 {
-                    string? self = Application.ExecutablePath; // full path: works from temp before install
-                    if (self != null) Process.Start(new ProcessStartInfo(self, "/app") { UseShellExecute = true });
+                    // Full path: works from temp before install.
+                    Process.Start(new ProcessStartInfo(Application.ExecutablePath, "/app") { UseShellExecute = true });
                 }
                 catch (Exception ex) { WizardLog.Write("wizard: launch-demo failed: " + ex.Message); }
                 break;
