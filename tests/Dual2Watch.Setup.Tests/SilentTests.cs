@@ -11,7 +11,9 @@ public class SilentTests
         Assert.Equal(0, s.Run("/S", "/dir:" + dir, "/desktop"));
         Assert.True(File.Exists(Path.Combine(dir, "Dual2Watch.exe")));
         Assert.Contains("URL=" + new Uri(Path.Combine(dir, "Dual2Watch.exe")).AbsoluteUri, File.ReadAllText(s.Shortcut));
-        Assert.Equal("OK", File.ReadAllLines(Path.Combine(s.DataDir, "setup.log")).Last(l => l.Length > 0));
+        string[] log = File.ReadAllLines(Path.Combine(s.DataDir, "setup.log")).Where(l => l.Length > 0).ToArray();
+        Assert.Equal("OK", log[log.Length - 1]);
+        Assert.Contains("100% Done", log[log.Length - 2]);
 
         Assert.Equal(0, s.Run("/S", "/uninstall"));
         Assert.False(Directory.Exists(dir));

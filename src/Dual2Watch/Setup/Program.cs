@@ -38,7 +38,7 @@ internal static class Program
         var log = new System.IO.StringWriter();
         try
         {
-            var progress = new Progress<SetupProgress>(p =>
+            var progress = new InlineProgress<SetupProgress>(p =>
             {
                 log.WriteLine($"[{DateTime.Now:HH:mm:ss}] {p.Percent,3}% {p.Phase} {p.Detail}");
             });
@@ -65,6 +65,15 @@ internal static class Program
             // exit code.
             try { System.IO.File.AppendAllText(InstallService.LogFile, log + Environment.NewLine); } catch { }
         }
+    }
+
+    /// <summary>
+    /// Reports on the reporting thread. Progress&lt;T&gt; would post each report to the thread pool
+    /// here, where lines could be lost or collide with the final write of the log.
+    /// </summary>
+    private sealed class InlineProgress<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
     }
 
     /// <summary>
