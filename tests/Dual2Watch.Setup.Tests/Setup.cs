@@ -8,6 +8,22 @@ internal sealed class Setup
     private static readonly string Exe = Path.GetFullPath(Path.Combine(
         AppContext.BaseDirectory, "../../../../../src/bin/Debug/net48/Dual2Watch.Setup.exe"));
 
+    /// <summary>The names of the app's files that the setup installs.</summary>
+    public static readonly string[] AppFiles = Directory.GetFiles(Path.GetFullPath(Path.Combine(
+        AppContext.BaseDirectory, "../../../../../stubs/Dual2Watch/bin/Debug/net48"))).Select(Path.GetFileName).ToArray();
+
+    /// <summary>Sends WM_DELETE_WINDOW to the window titled argv[1], as a window manager does when the user closes it.</summary>
+    private const string CloseScript = @"
+import sys
+from Xlib import display, protocol
+d = display.Display()
+a = d.intern_atom
+for w in d.screen().root.query_tree().children:
+    if w.get_wm_name() == sys.argv[1]:
+        w.send_event(protocol.event.ClientMessage(window=w, client_type=a('WM_PROTOCOLS'), data=(32, [a('WM_DELETE_WINDOW'), 0, 0, 0, 0])))
+d.flush()
+";
+
     public readonly string Root = Path.Combine(Path.GetTempPath(), "d2w-test-" + Guid.NewGuid().ToString("N"));
     public string Home => Path.Combine(Root, "home");
     public string DataDir => Path.Combine(Home, ".local/share/Dual2Watch");
@@ -50,6 +66,29 @@ internal sealed class Setup
         Assert.True(read.Wait(60000), "no " + (until ?? "exit") + " from the window");
         if (until != null) Assert.Contains(until, read.Result);
         return read.Result;
+    }
+
+    /// <summary>Closes the window titled <paramref name="title"/> the way a user does (python3-xlib).</summary>
+    public static void UserClose(string title)
+    {
+        using var python = Process.Start(new ProcessStartInfo("/usr/bin/python3", "- \"" + title + "\"") { UseShellExecute = false, RedirectStandardInput = true })!;
+        python.StandardInput.Write(CloseScript);
+        python.StandardInput.Close();
+        Assert.True(python.WaitForExit(10000) && python.ExitCode == 0, "python3-xlib could not close " + title);
+    }
+
+    /// <summary>Kills the processes whose command line holds <paramref name="exe"/> and gives their count.</summary>
+    public static int Kill(string exe)
+    {
+        int killed = 0;
+        foreach (Process p in Process.GetProcesses())
+        {
+            try { if (!File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(exe)) continue; }
+            catch (IOException) { continue; }
+            p.Kill();
+            killed++;
+        }
+        return killed;
     }
 
     /// <summary>Runs to the end and gives the exit code.</summary>

@@ -19,11 +19,13 @@ public class WizardTests
             Assert.Contains("\"launch\":true", init);
 
             // A blank folder from the page keeps the one given with /dir.
-            Send(p, "{\"t\":\"install\",\"dir\":\"\",\"desktop\":true,\"launch\":false}");
-            string rest = Read(p);
+            Send(p, "{\"t\":\"install\",\"dir\":\"\",\"desktop\":true,\"launch\":true}");
+            string rest = Read(p, "\"t\":\"install-done\"");
             Assert.Contains("{\"t\":\"install-done\",\"dir\":\"" + dir + "\"}", rest);
-            Assert.Contains("\"percent\":100", rest);
             Assert.True(p.WaitForExit(10000), "the wizard did not close itself");
+            // The ticked launch option started the installed app, which holds the same output.
+            Assert.Equal(1, Kill(Path.Combine(dir, "Dual2Watch.exe")));
+            Assert.Contains("\"percent\":100", rest + Read(p));
         }
         Assert.True(File.Exists(Path.Combine(dir, "Dual2Watch.exe")));
         Assert.True(File.Exists(s.Shortcut));
@@ -37,6 +39,29 @@ public class WizardTests
         }
         Assert.False(Directory.Exists(dir));
         Assert.False(File.Exists(s.Shortcut));
+    }
+
+    [Fact]
+    public void UserCloseDuringInstallIsHandedToThePage()
+    {
+        var s = new Setup();
+        string dir = Path.Combine(s.Root, "app");
+        Directory.CreateDirectory(dir);
+        // The app's files are pipes here, so the install waits on each until the test reads it.
+        string[] files = AppFiles.Select(f => Path.Combine(dir, f)).ToArray();
+        foreach (string f in files) System.Diagnostics.Process.Start("mkfifo", "\"" + f + "\"").WaitForExit();
+
+        using var p = s.Start("/dir:" + dir);
+        Send(p, "{\"t\":\"ready\"}");
+        Read(p, "\"t\":\"init\"");
+        Send(p, "{\"t\":\"install\",\"dir\":\"\",\"desktop\":false,\"launch\":false}");
+        Read(p, "\"percent\":2,");
+        UserClose("Install Dual2Watch");
+        Read(p, "\"t\":\"close-requested\"");
+
+        foreach (string f in files) Task.Run(() => { using var pipe = File.OpenRead(f); pipe.CopyTo(Stream.Null); });
+        Assert.DoesNotContain("\"t\":\"error\"", Read(p, "\"t\":\"install-done\""));
+        Assert.True(p.WaitForExit(10000), "the wizard did not close itself after the install");
     }
 
     [Fact]

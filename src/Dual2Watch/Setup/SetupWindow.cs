@@ -81,8 +81,8 @@ internal sealed class SetupWindow : Form
             e.Cancel = true;
             Post(new { t = "close-requested" });
         }
-        // Signals any running work on every closing attempt, including a vetoed one.
-        _work?.Cancel();
+        // Signals any running work when the close goes through; a vetoed close leaves it running.
+        else _work?.Cancel();
     }
 
     private async Task InitAsync()
